@@ -20,6 +20,7 @@ static class Program
     static int port = 7777; // 可被 PORT 环境变量覆盖
     static NotifyIcon tray;
     static Process server;
+    static StreamWriter log; // 上一次尝试的日志, 重试前先关掉
     static string appDir;
     static string logPath;
 
@@ -118,7 +119,8 @@ static class Program
         psi.EnvironmentVariables["PORT"] = port.ToString();       // 万一改端口, 和 IsUp/BaseUrl 保持一致
         server = new Process(); server.StartInfo = psi;
         // 日志：把 node 的 stdout/stderr 都落盘, 出问题能查
-        StreamWriter sw = new StreamWriter(logPath, false, System.Text.Encoding.UTF8);
+        if (log != null) lock (log) log.Close();
+        StreamWriter sw = log = new StreamWriter(logPath, false, System.Text.Encoding.UTF8);
         sw.WriteLine("=== VALLANIA 客户端 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ===");
         sw.WriteLine("node: " + node); sw.WriteLine("port: " + port); sw.Flush();
         try
