@@ -26,7 +26,7 @@ j2() { prep j2; launch 7921; up 7921 || return 1
   (cd "$D" && PATH=$root/stubs/bin:$PATH PORT=7921 timeout 30 "$mono" launcher.exe) || return 1
   [ "$(pgrep -fc "$D/server.mjs")" = 1 ] && up 7921; }
 j3() { node -e 'require("net").createServer().listen(7931, "127.0.0.1")' & pids="$pids $!"; disown
-  prep j3; sleep 0.5; launch 7931; up 7932 && logged "port: 7932"; }
+  prep j3; poll bash -c "echo >/dev/tcp/127.0.0.1/7931"; launch 7931; up 7932 && logged "port: 7932"; }
 j4() { prep j4; mkdir "$D/node"; ln -s "$(command -v node)" "$D/node\\node.exe"; ln -s "$(command -v node)" "$D/node/node.exe"
   launch 7941 "$root/stubs/bin"; logged "node: $D/node\\node.exe" && up 7941 || return 1; end
   prep j4b; launch 7942 "$root/stubs/bin"; dialog && poll test -e "$D/rc" && [ ! -e "$D/client.log" ]; }
