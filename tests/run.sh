@@ -23,7 +23,7 @@ test_() { if "$2"; then pass=$((pass+1)); echo "ok   $1"; else fail=$((fail+1));
 
 j1() { prep j1; launch 7911; up 7911 && logged "=== VALLANIA 客户端" && logged "port: 7911" && logged "QUARERA_NO_OPEN=1"; }
 j2() { prep j2; launch 7921; up 7921 || return 1
-  (cd "$D" && PATH=$root/stubs/bin:$PATH PORT=7921 timeout 30 "$mono" launcher.exe) || return 1
+  launch 7921; poll test -e "$D/rc" && [ "$(cat "$D/rc")" = 0 ] || return 1   # the second one exits by itself, with 0
   [ "$(pgrep -fc "$D/server.mjs")" = 1 ] && up 7921; }
 j3() { node -e 'require("net").createServer().listen(7931, "127.0.0.1")' & pids="$pids $!"; disown
   prep j3; poll bash -c "echo >/dev/tcp/127.0.0.1/7931"; launch 7931; up 7932 && logged "port: 7932"; }
